@@ -16,7 +16,7 @@
 
 
 using log4net;
-using CynoTro.Logger;
+using SafetyRally.Logger;
 using SRODL.ClassDefinition;
 using SRODL.ClassDefinition.SMS;
 using SRODL.Events;
