@@ -1,4 +1,6 @@
+using System.Linq;
 using SafetyRally.Logger;
+using SRODL.Exceptions.ModemProtocols;
 using Stubs;
 using Xunit;
 
@@ -6,21 +8,59 @@ namespace HandlerDevice.Tests
 {
     public class ConnectionTests
     {
+        internal static GsmModem StartStandIn(string pin = null)
+        {
+            GsmModem standIn = new GsmModem { Pin = pin };
+            standIn.Start();
+            return standIn;
+        }
+
         internal static ATModem NewModem(GsmModem standIn)
         {
             return new ATModem { Port = standIn.PortName, Baud = 115200, Log = new SRLog(typeof(ConnectionTests)) };
         }
 
         [Fact]
-        public void Connect_ThenDisconnect()
+        public void Connect_EntersThePin_ThenDisconnect()
         {
-            using (GsmModem standIn = new GsmModem())
-            {
-                standIn.Start();
-                ATModem modem = NewModem(standIn);
+            using GsmModem standIn = StartStandIn("1234");
+            ATModem modem = NewModem(standIn);
+            modem.SimPin = "1234";
 
+            Assert.True(modem.Connect());
+            Assert.True(modem.Connected);
+            string[] commands = standIn.Commands.ToArray();
+            Assert.Contains("AT+CPIN=\"1234\"", commands);
+            Assert.Contains("ATE0", commands);
+            Assert.Contains("AT+CMGF=0", commands);
+            Assert.Contains(commands, c => c.StartsWith("AT+CNMI="));
+
+            modem.Disconnect();
+            Assert.False(modem.Connected);
+        }
+
+        [Fact]
+        public void Connect_ErrorPaths()
+        {
+            using (GsmModem standIn = StartStandIn("1234"))
+            {
+                ATModem modem = NewModem(standIn);
+                Assert.Throws<NoPinException>(() => modem.Connect());
+
+                modem.SimPin = "9999";
+                Assert.Throws<InvalidPinException>(() => modem.Connect());
+                Assert.False(modem.Connected);
+            }
+
+            using (GsmModem standIn = StartStandIn())
+            {
+                ATModem modem = NewModem(standIn);
+                standIn.RegistrationStatus = 3;
+                Assert.Throws<OopsException>(() => modem.Connect());
+
+                standIn.RegistrationStatus = 1;
                 Assert.True(modem.Connect());
-                Assert.True(modem.Connected);
+                Assert.Throws<AlreadyConnectedException>(() => modem.Connect());
                 modem.Disconnect();
                 Assert.False(modem.Connected);
             }

@@ -535,7 +535,7 @@ namespace HandlerDevice
                             {
                                 catMessage.Text += incomingMessage.Text;
                                 catMessage.MpSeqNo = incomingMessage.MpSeqNo;
-                                catMessage.MpMemIndex = memIndex.ToString();
+                                catMessage.MpMemIndex += "," + memIndex.ToString();
                                 if (catMessage.MpSeqNo == catMessage.MpMaxNo)
                                 {
                                     catMessage.MemIndex = -1;
@@ -797,12 +797,12 @@ namespace HandlerDevice
 
         public bool Connect()
         {
+            if (pConnected)
+                throw new AlreadyConnectedException();
+
             if (!InitDeviceData(port, baud, timeout, CommandReceivedEvent, CommandSentEvent, DataSentEvent,
                                 DataReceivedEvent, PositionReceivedEvent))
                 return false;
-
-            if (pConnected)
-                throw new AlreadyConnectedException();
 
             try
             {
