@@ -7,6 +7,7 @@ using Xunit;
 
 namespace HandlerDevice.Tests
 {
+    [Collection("RotaSMS")]
     public class BLRotaSMSTests
     {
         [Fact]
