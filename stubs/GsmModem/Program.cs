@@ -44,8 +44,6 @@ namespace Stubs
             File.CreateSymbolicLink(link, modem.PortName);
             Console.WriteLine("{0} -> {1}", link, modem.PortName);
 
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => File.Delete(link);
-            Console.CancelKeyPress += (s, e) => File.Delete(link);
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }
