@@ -8,13 +8,6 @@ using Xunit;
 
 namespace HandlerDevice.Tests
 {
-    // BLRotaSMS.ConnectionString é estático: os testes que o mudam não correm em paralelo
-    [CollectionDefinition("RotaSMS")]
-    public class RotaSMSCollection
-    {
-    }
-
-    [Collection("RotaSMS")]
     public class RotaTests
     {
         [Fact]
