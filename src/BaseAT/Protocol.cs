@@ -293,7 +293,7 @@ namespace HandlerDevice
                 noResponse = 0;
                 this.serialDriver.EmptyBuffer();
                 System.Threading.Thread.Sleep(100);
-                this.serialDriver.Send(string.Format("AT+CMGC={0}\r", size));
+                this.serialDriver.Send(string.Format("AT+CMGS={0}\r", size));
                 System.Threading.Thread.Sleep(300);
 
                 while (!serialDriver.DataAvailable())

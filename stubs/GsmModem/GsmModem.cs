@@ -67,7 +67,6 @@ namespace Stubs
         private bool pinPending;
         private bool dataMode;
         private int pduLength = -1;
-        private string sendCommand;
         private int reference;
         private string store = "SM";
         private readonly StringBuilder line = new StringBuilder();
@@ -92,6 +91,8 @@ namespace Stubs
         public int Rssi { get; set; } = 20;
         // registos da unidade de seguimento, a resposta a tudo o que chega numa chamada de dados
         public string TrackerText { get; set; } = "";
+        // o modem cala-se antes do código final (OK, CONNECT) de cada resposta
+        public bool StopBeforeResult { get; set; }
         // onde se escreve cada comando recebido e cada PDU enviada
         public TextWriter Output { get; set; }
 
@@ -208,7 +209,10 @@ namespace Stubs
                         Commands.Enqueue(cmd);
                         Output?.WriteLine(cmd);
                         string echoed = echo ? cmd + "\r" : "";
-                        Write(echoed + Answer(cmd));
+                        string answer = Answer(cmd);
+                        if (StopBeforeResult)
+                            answer = answer.Substring(0, answer.LastIndexOf("\r\n", answer.Length - 3) + 2);
+                        Write(echoed + answer);
                     }
                 }
                 else if (c != '\n')
@@ -270,11 +274,10 @@ namespace Stubs
             }
             if (up.StartsWith("AT+CNMI="))
                 return OK;
-            if (up.StartsWith("AT+CMGC=") || up.StartsWith("AT+CMGS="))
+            if (up.StartsWith("AT+CMGS="))
             {
                 if (!int.TryParse(up.Substring(8), out pduLength))
                     return "\r\nERROR\r\n";
-                sendCommand = up.Substring(3, 4);
                 return "\r\n> ";
             }
             if (up.StartsWith("AT+CMGL="))
@@ -302,7 +305,7 @@ namespace Stubs
                 SentPdus.Enqueue(pdu);
                 Output?.WriteLine("PDU " + pdu);
                 reference = (reference + 1) % 256;
-                Write(Reply(string.Format("+{0}: {1}", sendCommand, reference)));
+                Write(Reply("+CMGS: " + reference));
             }
             pduLength = -1;
         }

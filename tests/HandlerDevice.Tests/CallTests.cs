@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using SRODL.Exceptions.ModemProtocols;
@@ -14,6 +15,7 @@ namespace HandlerDevice.Tests
         {
             using GsmModem standIn = ConnectionTests.StartStandIn();
             ATModem modem = ConnectionTests.NewModem(standIn);
+            modem.Timeout = 500;
             modem.Connect();
 
             Assert.Throws<InvalidNumberException>(() => modem.MakeVoiveCall("912345678"));
@@ -23,6 +25,10 @@ namespace HandlerDevice.Tests
             Assert.Equal("ATD+351912345678;", standIn.Commands.Last());
             modem.HangUpVoiceCall();
             Assert.Equal("ATH", standIn.Commands.Last());
+
+            // sem o OK, a chamada não passa por feita
+            standIn.StopBeforeResult = true;
+            Assert.Throws<TimeoutException>(() => modem.MakeVoiveCall("+351912345678"));
             modem.Disconnect();
         }
 
@@ -32,6 +38,7 @@ namespace HandlerDevice.Tests
             using GsmModem standIn = ConnectionTests.StartStandIn();
             standIn.TrackerText = TrackerProtocol.Records;
             ATModem modem = ConnectionTests.NewModem(standIn);
+            modem.Timeout = 500;
             List<IPosition> positions = new List<IPosition>();
             modem.PositionReceivedEvent += e => positions.Add(e.Position);
             modem.Connect();
@@ -52,6 +59,10 @@ namespace HandlerDevice.Tests
 
             modem.HangUpDataCall();
             Assert.Equal("ATH", standIn.Commands.Last());
+
+            // sem o CONNECT, a chamada de dados não passa por feita
+            standIn.StopBeforeResult = true;
+            Assert.Throws<TimeoutException>(() => modem.MakeDataCall("+351912345678"));
             modem.Disconnect();
         }
     }

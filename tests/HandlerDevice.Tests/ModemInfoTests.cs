@@ -1,3 +1,4 @@
+using System;
 using SRODL.Events;
 using Stubs;
 using Xunit;
@@ -26,6 +27,7 @@ namespace HandlerDevice.Tests
             standIn.Imsi = "";
             standIn.SwVersion = "R7.46";
             ATModem modem = ConnectionTests.NewModem(standIn);
+            modem.Timeout = 500;
             modem.Connect();
 
             Assert.Equal("WAVECOM", modem.GetManufacturer());
@@ -33,6 +35,10 @@ namespace HandlerDevice.Tests
             Assert.Equal("356789012345678", modem.GetSerialNo());
             Assert.Equal(Connection.VALUE_NOT_REPORTED, modem.GetImsi());
             Assert.Equal("R7.46", modem.GetSwVersion());
+
+            // uma resposta cortada antes do OK não passa por completa
+            standIn.StopBeforeResult = true;
+            Assert.Throws<TimeoutException>(() => modem.GetManufacturer());
             modem.Disconnect();
         }
 

@@ -60,12 +60,12 @@ namespace HandlerDevice.Tests
 
             string pdu = Assert.Single(standIn.SentPdus);
             Assert.Equal(msg.GetPDU(modem.SmscNumber, 0, 0), pdu);
-            Assert.Contains("AT+CMGC=" + (pdu.Length / 2 - 8), standIn.Commands);
+            Assert.Contains("AT+CMGS=" + (pdu.Length / 2 - 8), standIn.Commands);
             Assert.Equal(1, msg.RefNo);
             Assert.NotEqual(DateTime.MinValue, msg.DispatchDate);
             Assert.Equal("[+351912345678]-Partida adiada 15 min", Assert.Single(sent));
-            Assert.Contains("AT+CMGC=" + (pdu.Length / 2 - 8) + ".", commandsSent);
-            Assert.Contains(commandsReceived, c => c.Contains("+CMGC: 1"));
+            Assert.Contains("AT+CMGS=" + (pdu.Length / 2 - 8) + ".", commandsSent);
+            Assert.Contains(commandsReceived, c => c.Contains("+CMGS: 1"));
 
             modem.SendMessage(new OutgoingMessage("+351912345678", new string('x', 200)));
             string[] parts = standIn.SentPdus.Skip(1).ToArray();

@@ -161,7 +161,7 @@ namespace HandlerDevice
         {
             StringBuilder sb = new StringBuilder();
             int retries = 0;
-            while (retries < 1)
+            while (retries <= 1)
             {
                 try
                 {
@@ -263,7 +263,7 @@ namespace HandlerDevice
         {
             StringBuilder sb = new StringBuilder();
             int retries = 0;
-            while (retries < 5)
+            while (retries <= 5)
             {
                 try
                 {
@@ -320,7 +320,7 @@ namespace HandlerDevice
         {
             StringBuilder sb = new StringBuilder();
             int retries = 0;
-            while (retries < 2)
+            while (retries <= 2)
             {
                 try
                 {
