@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Threading.Tasks;
 using SafetyRally.Logger;
 using SRODL.Exceptions.ModemProtocols;
 using Stubs;
@@ -57,6 +59,11 @@ namespace HandlerDevice.Tests
                 ATModem modem = NewModem(standIn);
                 standIn.RegistrationStatus = 3;
                 Assert.Throws<OopsException>(() => modem.Connect());
+
+                // um estado que o Connect não conhece conta como tentativa falhada, não espera para sempre
+                standIn.RegistrationStatus = 6;
+                AggregateException failed = Assert.Throws<AggregateException>(() => Task.Run(() => modem.Connect()).Wait(60000));
+                Assert.IsType<OopsException>(failed.InnerException);
 
                 standIn.RegistrationStatus = 1;
                 Assert.True(modem.Connect());

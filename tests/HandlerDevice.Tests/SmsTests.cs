@@ -16,6 +16,8 @@ namespace HandlerDevice.Tests
             "0791539111161616440C91539113112232000062111021430000150608041234020150F9DB1E0685C9E930390C02";
         private const string Part2 =
             "0791539111161616440C915391131122320000621110214300001306080412340202F0B03C0C0AB7C36E7418";
+        // uma SMS-DELIVER cortada a meio: não se consegue ler
+        private const string Broken = "0791539111161616040C91539112548768";
         private const string Report =
             "079153911116161606050C91539121436587621110214300006211102143000000";
 
@@ -82,7 +84,7 @@ namespace HandlerDevice.Tests
         public void ReadMessages_JoinsPartsReportsStatusAndEmptiesTheStore()
         {
             using GsmModem standIn = ConnectionTests.StartStandIn();
-            foreach (string pdu in new[] { Single, Part1, Report, Part2 })
+            foreach (string pdu in new[] { Single, Broken, Part1, Report, Part2 })
                 standIn.Store(pdu);
             ATModem modem = ConnectionTests.NewModem(standIn);
             List<string> received = new List<string>();
@@ -99,6 +101,14 @@ namespace HandlerDevice.Tests
             Assert.Equal("Prova adiada para amanha", messages.Last.Value.Text);
             Assert.Contains("[+351912345678] - Relatório [Entregue]", received);
             Assert.Equal(0, standIn.StoredCount("SM"));
+
+            // uma parte listada antes da primeira não se junta, mas também não se perde
+            standIn.Store(Part2);
+            standIn.Store(Part1);
+            messages.Clear();
+            modem.ReadMessages(messages, 0);
+            Assert.Empty(messages);
+            Assert.Equal(2, standIn.StoredCount("SM"));
             modem.Disconnect();
         }
     }

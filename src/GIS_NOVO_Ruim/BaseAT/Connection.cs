@@ -177,6 +177,7 @@ namespace HandlerDevice
                             log.Info("GSM: Registered to home network.");
                             return true;
                         case 2:     //n?o registrado - met?r em pesquisa
+                        default:
                             log.Info("GSM: Not registered, searching for network...");
                             tryNumber--;
                             if (tryNumber == 0)
@@ -195,6 +196,8 @@ namespace HandlerDevice
                             return true;
                     }
                 }
+                else if (--tryNumber == 0)
+                    throw new OopsException("GSM: Not registered!");
 
                 // wait 5 seconds
                 Thread.Sleep(5000);
@@ -510,6 +513,7 @@ namespace HandlerDevice
                     memIndex = Int16.Parse(line.Substring(connectorPos + 1, idPos - connectorPos - 1).Trim());
 
                     pdu = response.ReadLine();
+                    incomingMessage = null;
 
                     try
                     {
@@ -530,7 +534,7 @@ namespace HandlerDevice
                                     catMessage.MpMemIndex = memIndex.ToString();
                                 }
                             }
-                            else if (incomingMessage.MpRefNo == catMessage.MpRefNo
+                            else if (catMessage != null && incomingMessage.MpRefNo == catMessage.MpRefNo
                                      && incomingMessage.MpSeqNo == (catMessage.MpSeqNo + 1))
                             {
                                 catMessage.Text += incomingMessage.Text;
