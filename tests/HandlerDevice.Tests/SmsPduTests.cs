@@ -1,3 +1,4 @@
+using System.Linq;
 using SRODL.ClassDefinition.SMS;
 using Xunit;
 
@@ -46,6 +47,11 @@ namespace HandlerDevice.Tests
             Assert.Equal("002100098119325476F80008" + "0A004F006C00E1002020AC", msg.GetPDU(null, 0, 0));
             Assert.False(new OutgoingMessage("912345678", new string('€', 70)).IsBig());
             Assert.Equal(2, new OutgoingMessage("912345678", new string('€', 71)).GetNoOfParts());
+
+            // o emoji na fronteira das partes passa inteiro para a segunda
+            OutgoingMessage emoji = new OutgoingMessage("912345678", new string('€', 65) + "😀" + new string('€', 66));
+            Assert.Equal(3, emoji.GetNoOfParts());
+            Assert.EndsWith("0302" + "D83DDE00" + string.Concat(Enumerable.Repeat("20AC", 64)), emoji.GetPDU(null, 1, 2));
         }
 
         [Fact]

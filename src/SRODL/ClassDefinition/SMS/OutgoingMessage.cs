@@ -36,7 +36,23 @@ namespace SRODL.ClassDefinition.SMS
                 return 1;
 
             int partSize = Pdu.IsGsm7(Text) ? PART_SEPTETS : PART_UCS2;
-            return (Text.Length + partSize - 1) / partSize;
+            int parts = 1;
+            while (PartStart(parts + 1, partSize) < Text.Length)
+                parts++;
+            return parts;
+        }
+
+        // início da parte partNo: um par de substitutos (emoji) não fica dividido entre duas partes
+        private int PartStart(int partNo, int partSize)
+        {
+            int start = 0;
+            for (int i = 1; i < partNo; i++)
+            {
+                start += partSize;
+                if (start < Text.Length && char.IsLowSurrogate(Text[start]))
+                    start--;
+            }
+            return start;
         }
 
         /// <summary>
@@ -72,8 +88,8 @@ namespace SRODL.ClassDefinition.SMS
             if (partNo > 0)
             {
                 int partSize = gsm7 ? PART_SEPTETS : PART_UCS2;
-                int start = (partNo - 1) * partSize;
-                text = Text.Substring(start, Math.Min(partSize, Text.Length - start));
+                int start = PartStart(partNo, partSize);
+                text = Text.Substring(start, Math.Min(PartStart(partNo + 1, partSize), Text.Length) - start);
                 header = string.Format("060804{0:X4}{1:X2}{2:X2}", mpRefNo, GetNoOfParts(), partNo);
             }
 
