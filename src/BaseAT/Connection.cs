@@ -645,7 +645,7 @@ namespace HandlerDevice
             {
                 foreach (OutgoingMessage msg in messageList)
                 {
-                    serialDriver.DispoletaDadosEnviados(string.Format("[{0}]-{1}", msg.Recipient, msg.Text));
+                    serialDriver.DespoletaDadosEnviados(string.Format("[{0}]-{1}", msg.Recipient, msg.Text));
 
                     if (!msg.IsBig())
                     {

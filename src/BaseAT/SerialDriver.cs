@@ -204,7 +204,7 @@ namespace HandlerDevice
             }
 
             log.DebugFormat("Recebe: {0}", sb.ToString());
-            DispoletaEventoRecebido(sb.ToString());
+            DespoletaEventoRecebido(sb.ToString());
             EmptyBuffer();
 
             if (sb.ToString().Length == 0)
@@ -308,7 +308,7 @@ namespace HandlerDevice
             }
 
             log.DebugFormat("Recebe: {0}", sb.ToString());
-            DispoletaEventoRecebido(sb.ToString());
+            DespoletaEventoRecebido(sb.ToString());
             EmptyBuffer();
 
             if (sb.ToString().Length == 0)
@@ -353,7 +353,7 @@ namespace HandlerDevice
                 catch (NotConnectedException)
                 {
                     log.DebugFormat("Recebe: {0}", sb.ToString());
-                    DispoletaEventoRecebido(sb.ToString());
+                    DespoletaEventoRecebido(sb.ToString());
                     EmptyBuffer();
                     throw;
                 }
@@ -374,7 +374,7 @@ namespace HandlerDevice
             }
 
             log.DebugFormat("Recebe: {0}", sb.ToString());
-            DispoletaEventoRecebido(sb.ToString());
+            DespoletaEventoRecebido(sb.ToString());
             EmptyBuffer();
 
             if (sb.ToString().Length == 0)
@@ -421,7 +421,7 @@ namespace HandlerDevice
 
             log.DebugFormat("Recebe: {0}", sb.ToString());
 
-            this.DispoletaDadosRecebidos(sb.ToString());
+            this.DespoletaDadosRecebidos(sb.ToString());
 
             var processed = iProto.PreTreatmentDataCall(sb.ToString()); //Tratamento de protocolos
             ReturnableType resultado = iProto.Parse((processed));
@@ -434,7 +434,7 @@ namespace HandlerDevice
 
             if (nova != null)
             {
-                DispoletaPosicaoRecebida(nova);
+                DespoletaPosicaoRecebida(nova);
             }
 
             EmptyBuffer();
@@ -511,7 +511,7 @@ namespace HandlerDevice
 
                                         if (nova != null)
                                         {
-                                            DispoletaPosicaoRecebida(nova);
+                                            DespoletaPosicaoRecebida(nova);
 
                                             int statusPosicao = 0;
                                             //verifica se o status de de rota completa
@@ -546,7 +546,7 @@ namespace HandlerDevice
                                                 IBLRotaSMS sms = new BLRotaSMS(posrota);
                                                 sms.Insert();
 
-                                                DispoletaDadosRecebidos(String.Format("POSICAO NÃO ROTA {0} - {1}", rotaObj.Rota_VeiculoID, auxStr));
+                                                DespoletaDadosRecebidos(String.Format("POSICAO NÃO ROTA {0} - {1}", rotaObj.Rota_VeiculoID, auxStr));
                                             }
 
                                         }
@@ -556,7 +556,7 @@ namespace HandlerDevice
                                     {
                                         auxStr = "ERRO.PARSE.SERIAL->" + auxStr;
                                     }
-                                    DispoletaDadosRecebidos(String.Format("{0} - {1}", rotaObj.Rota_VeiculoID, auxStr));
+                                    DespoletaDadosRecebidos(String.Format("{0} - {1}", rotaObj.Rota_VeiculoID, auxStr));
                                     sb = new StringBuilder();
                                 }
                             }
@@ -580,7 +580,7 @@ namespace HandlerDevice
                 }
                 catch (RotaEndException)
                 {
-                    DispoletaDadosRecebidos(String.Format("{0} - {1}", rotaObj.Rota_VeiculoID, auxStr));
+                    DespoletaDadosRecebidos(String.Format("{0} - {1}", rotaObj.Rota_VeiculoID, auxStr));
                     fimRota = true;
                     break;
                 }
@@ -600,7 +600,7 @@ namespace HandlerDevice
             }
 
             log.DebugFormat("Recebe: {0} posições", posicoesLidas);
-            this.DispoletaDadosRecebidos(String.Format("{1} - Recebe: {0} posições", posicoesLidas, rotaObj.Rota_VeiculoID));
+            this.DespoletaDadosRecebidos(String.Format("{1} - Recebe: {0} posições", posicoesLidas, rotaObj.Rota_VeiculoID));
             EmptyBuffer();
 
             return fimRota;
@@ -675,7 +675,7 @@ namespace HandlerDevice
 
                                         if (nova != null)
                                         {
-                                            DispoletaPosicaoRecebida(nova);
+                                            DespoletaPosicaoRecebida(nova);
 
                                             int statusPosicao = 0;
                                             //verifica se o status de de rota completa
@@ -710,7 +710,7 @@ namespace HandlerDevice
                                                 IBLRotaSMS sms = new BLRotaSMS(posrota);
                                                 sms.Insert();
 
-                                                DispoletaDadosRecebidos(String.Format("POSICAO NÃO ROTA {0} - {1}", rotaObj.Rota_VeiculoID, auxStr));
+                                                DespoletaDadosRecebidos(String.Format("POSICAO NÃO ROTA {0} - {1}", rotaObj.Rota_VeiculoID, auxStr));
                                             }
 
                                         }
@@ -720,7 +720,7 @@ namespace HandlerDevice
                                     {
                                         auxStr = "ERRO.PARSE->" + auxStr;
                                     }
-                                    DispoletaDadosRecebidos(String.Format("{0} - {1}", rotaObj.Rota_VeiculoID, auxStr));
+                                    DespoletaDadosRecebidos(String.Format("{0} - {1}", rotaObj.Rota_VeiculoID, auxStr));
                                     sb = new StringBuilder();
                                 }
                             }
@@ -744,7 +744,7 @@ namespace HandlerDevice
                 }
                 catch (RotaEndException)
                 {
-                    DispoletaDadosRecebidos(String.Format("{0} - {1}", rotaObj.Rota_VeiculoID, auxStr));
+                    DespoletaDadosRecebidos(String.Format("{0} - {1}", rotaObj.Rota_VeiculoID, auxStr));
                     fimRota = true;
                     break;
                 }
@@ -764,28 +764,28 @@ namespace HandlerDevice
             }
 
             log.DebugFormat("Recebe: {0} posições", posicoesLidas);
-            this.DispoletaDadosRecebidos(String.Format("{1} - Recebe: {0} posições", posicoesLidas, rotaObj.Rota_VeiculoID));
+            this.DespoletaDadosRecebidos(String.Format("{1} - Recebe: {0} posições", posicoesLidas, rotaObj.Rota_VeiculoID));
             EmptyBuffer();
 
             return fimRota;
         }
 
-        public void DispoletaPosicaoRecebida(IPosition posicao)
+        public void DespoletaPosicaoRecebida(IPosition posicao)
         {
             if (PositionReceivedEvent != null)
                 PositionReceivedEvent(new SRODL.Events.PositionReceivedEventArgs(posicao));
         }
-        public void DispoletaEventoRecebido(string s)
+        public void DespoletaEventoRecebido(string s)
         {
             if (CommandReceivedEvent != null)
                 CommandReceivedEvent(new SRODL.Events.CommandReceivedEventArgs(s.Replace("\r\n", "»").Replace("\r", ".")));
         }
-        public void DispoletaDadosRecebidos(string s)
+        public void DespoletaDadosRecebidos(string s)
         {
             if (DataReceivedEvent != null)
                 DataReceivedEvent(new SRODL.Events.DataReceivedEventArgs(s.Replace("\r\n","»").Replace("\r",".")));
         }
-        public void DispoletaDadosEnviados(string s)
+        public void DespoletaDadosEnviados(string s)
         {
             if (DataSentEvent != null)
                 DataSentEvent(new SRODL.Events.DataSentEventArgs(s.Replace("\r\n", "»").Replace("\r", ".")));
