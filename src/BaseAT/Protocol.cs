@@ -62,13 +62,13 @@ namespace HandlerDevice
         /// </summary>
         internal void Sync()
         {
-            System.Threading.Thread.Sleep(500);
+            Thread.Sleep(500);
 
             this.serialDriver.Send("AT\r");
             this.serialDriver.Send("AT\r");
             this.serialDriver.EmptyBuffer();
 
-            System.Threading.Thread.Sleep(500);
+            Thread.Sleep(500);
         }
         /// <summary>
         /// Ask modem to turn off responsiveness to the serial line (echo)
@@ -267,7 +267,7 @@ namespace HandlerDevice
         {
             this.serialDriver.EmptyBuffer();
             this.serialDriver.Send("+++");
-            System.Threading.Thread.Sleep(1000);
+            Thread.Sleep(1000);
         }
 
         internal bool KeepGsmLinkOpen()
@@ -292,9 +292,9 @@ namespace HandlerDevice
             {
                 noResponse = 0;
                 this.serialDriver.EmptyBuffer();
-                System.Threading.Thread.Sleep(100);
+                Thread.Sleep(100);
                 this.serialDriver.Send(string.Format("AT+CMGS={0}\r", size));
-                System.Threading.Thread.Sleep(300);
+                Thread.Sleep(300);
 
                 while (!serialDriver.DataAvailable())
                 {
@@ -304,7 +304,7 @@ namespace HandlerDevice
                         throw new NoResponseException();
                     }
                     log.Debug("ATHandler().SendMessage(): Still waiting for response (I) (" + noResponse + ")...");
-                    System.Threading.Thread.Sleep(DELAY_NO_RESPONSE);
+                    Thread.Sleep(DELAY_NO_RESPONSE);
                 }
 
                 noResponse = 0;
@@ -320,7 +320,7 @@ namespace HandlerDevice
                         throw new NoResponseException();
                     }
                     log.Debug("ATHandler().SendMessage(): Still waiting for response (II) (" + noResponse + ")...");
-                    System.Threading.Thread.Sleep(DELAY_NO_RESPONSE);
+                    Thread.Sleep(DELAY_NO_RESPONSE);
                     rxMsg = this.serialDriver.GetResponse();
                 }
 
@@ -351,7 +351,7 @@ namespace HandlerDevice
                         break;
                     }
                     log.Warn("GSM CMS Errors: Possible collision, retrying...");
-                    System.Threading.Thread.Sleep(DELAY_CMS_ERRORS);
+                    Thread.Sleep(DELAY_CMS_ERRORS);
                 }
                 else
                 {
@@ -385,7 +385,7 @@ namespace HandlerDevice
             this.serialDriver.EmptyBuffer();
             this.serialDriver.Send("+++");
 
-            System.Threading.Thread.Sleep(1500);
+            Thread.Sleep(1500);
 
             string response = this.serialDriver.GetResponse();
             if (response.Contains("OK"))
@@ -414,7 +414,7 @@ namespace HandlerDevice
                 throw new NoResponseException();
 
             this.serialDriver.EmptyBuffer();
-            System.Threading.Thread.Sleep(100);
+            Thread.Sleep(100);
 
             return response;
         }
@@ -434,7 +434,7 @@ namespace HandlerDevice
         internal string ListMessages(int messageClass)
         {
             this.serialDriver.EmptyBuffer();
-            System.Threading.Thread.Sleep(100);
+            Thread.Sleep(100);
 
             switch (messageClass)
             {

@@ -51,9 +51,9 @@ namespace HandlerDevice
         //EVENTOS
         private CommandReceivedEventHandler CommandReceivedEvent;
         private CommandSentEventHandler CommandSentEvent;
-        private SRODL.Events.DataReceivedEventHandler DataReceivedEvent;
-        private SRODL.Events.DataSentEventHandler DataSentEvent;
-        private SRODL.Events.PositionReceivedEventHandler PositionReceivedEvent;
+        private DataReceivedEventHandler DataReceivedEvent;
+        private DataSentEventHandler DataSentEvent;
+        private PositionReceivedEventHandler PositionReceivedEvent;
 
         #endregion
         #region Public interfaces
@@ -144,7 +144,7 @@ namespace HandlerDevice
                 log.Debug(String.Format("Envia: {0}", s));
                 if (CommandSentEvent != null)
                 {
-                    CommandSentEvent(new SRODL.Events.CommandSentEventArgs(s.Replace("\r\n", "»").Replace("\r", ".")));
+                    CommandSentEvent(new CommandSentEventArgs(s.Replace("\r\n", "»").Replace("\r", ".")));
                 }
                 port.Write(s);
             }
@@ -274,13 +274,13 @@ namespace HandlerDevice
                         sb.Append(port.ReadLine() + "\n");
                         s = sb.ToString();
                         if (s.ToLower().Contains("no carrier"))
-                            throw new SRODL.Exceptions.ModemProtocols.CannotConnectException("No Carrier");
+                            throw new CannotConnectException("No Carrier");
                         else if (s.ToLower().Contains("busy"))
-                            throw new SRODL.Exceptions.ModemProtocols.CannotConnectException("Busy");
+                            throw new CannotConnectException("Busy");
                         else if (s.ToLower().Contains("no answer"))
-                            throw new SRODL.Exceptions.ModemProtocols.CannotConnectException("Busy");
+                            throw new CannotConnectException("Busy");
                         else if (s.ToLower().Contains("error"))
-                            throw new SRODL.Exceptions.ModemProtocols.CannotConnectException("Error");
+                            throw new CannotConnectException("Error");
                         else if (s.ToLower().Contains("ok"))
                             break;
                         else if (s.StartsWith("+"))
@@ -424,7 +424,7 @@ namespace HandlerDevice
             this.DespoletaDadosRecebidos(sb.ToString());
 
             var processed = iProto.PreTreatmentDataCall(sb.ToString()); //Tratamento de protocolos
-            ReturnableType resultado = iProto.Parse((processed));
+            ReturnableType resultado = iProto.Parse(processed);
             if (resultado.ReturningType == RetType.POSITION
                 || resultado.ReturningType == RetType.POSITIONCELLID)
             {
@@ -446,13 +446,11 @@ namespace HandlerDevice
 
         public bool GetRotaPositions(IProtocolHandler iProto, IBLRotaGPS rotaObj)
         {
-            StringBuilder sb = null;
+            StringBuilder sb = new StringBuilder();
             int retries = 0;
             int posicoesLidas = 0;
             string auxStr = "";
 
-            sb = new StringBuilder();
-            retries = 0;
             int retrySleepTime = 10;
 
             bool fimRota = false;
@@ -502,7 +500,7 @@ namespace HandlerDevice
                                     try
                                     {
                                         IPosition nova = null;
-                                        ReturnableType resultado = iProto.Parse((auxStr));
+                                        ReturnableType resultado = iProto.Parse(auxStr);
                                         if (resultado.ReturningType == RetType.POSITION
                                             || resultado.ReturningType == RetType.POSITIONCELLID)
                                         {
@@ -610,13 +608,11 @@ namespace HandlerDevice
 
         public bool GetRotaPositions(IProtocolHandler iProto, IBLRotaRaw rotaObj)
         {
-            StringBuilder sb = null;
+            StringBuilder sb = new StringBuilder();
             int retries = 0;
             int posicoesLidas = 0;
             string auxStr = "";
 
-            sb = new StringBuilder();
-            retries = 0;
             int retrySleepTime = 10;
 
             bool fimRota = false;
@@ -666,7 +662,7 @@ namespace HandlerDevice
                                     try
                                     {
                                         IPosition nova = null;
-                                        ReturnableType resultado = iProto.Parse((auxStr));
+                                        ReturnableType resultado = iProto.Parse(auxStr);
                                         if (resultado.ReturningType == RetType.POSITION
                                             || resultado.ReturningType == RetType.POSITIONCELLID)
                                         {
@@ -773,22 +769,22 @@ namespace HandlerDevice
         public void DespoletaPosicaoRecebida(IPosition posicao)
         {
             if (PositionReceivedEvent != null)
-                PositionReceivedEvent(new SRODL.Events.PositionReceivedEventArgs(posicao));
+                PositionReceivedEvent(new PositionReceivedEventArgs(posicao));
         }
         public void DespoletaEventoRecebido(string s)
         {
             if (CommandReceivedEvent != null)
-                CommandReceivedEvent(new SRODL.Events.CommandReceivedEventArgs(s.Replace("\r\n", "»").Replace("\r", ".")));
+                CommandReceivedEvent(new CommandReceivedEventArgs(s.Replace("\r\n", "»").Replace("\r", ".")));
         }
         public void DespoletaDadosRecebidos(string s)
         {
             if (DataReceivedEvent != null)
-                DataReceivedEvent(new SRODL.Events.DataReceivedEventArgs(s.Replace("\r\n","»").Replace("\r",".")));
+                DataReceivedEvent(new DataReceivedEventArgs(s.Replace("\r\n","»").Replace("\r",".")));
         }
         public void DespoletaDadosEnviados(string s)
         {
             if (DataSentEvent != null)
-                DataSentEvent(new SRODL.Events.DataSentEventArgs(s.Replace("\r\n", "»").Replace("\r", ".")));
+                DataSentEvent(new DataSentEventArgs(s.Replace("\r\n", "»").Replace("\r", ".")));
         }
         #endregion
     }
